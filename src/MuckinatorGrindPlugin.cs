@@ -261,8 +261,8 @@ namespace MuckinatorGrind
 
         void StopSession()
         {
+            // WriteSample recomputes the summary; with no window left it is already up to date.
             if (frames.Count > 0) WriteSample();
-            Session.Recompute();
             bool keep = Session.Samples.Count > 0;
             Store.Finish(Session, keep);
             foreach (HitableMob mob in farm.Keys) Destroy(mob.gameObject);

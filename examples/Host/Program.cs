@@ -40,7 +40,7 @@ public static class Host
     {
         string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string rest = string.Join(" ", words.Skip(1));
-        int n;
+        int n = 1;
         switch (words[0])
         {
             case "key":
@@ -49,7 +49,7 @@ public static class Host
                 break;
             case "click":
                 bool counted = words.Length > 2 && int.TryParse(words[^1], out n);
-                GUI.Click(counted ? string.Join(" ", words[1..^1]) : rest, counted ? int.Parse(words[^1]) : 1);
+                GUI.Click(counted ? string.Join(" ", words[1..^1]) : rest, counted ? n : 1);
                 Frame(line, output);
                 break;
             case "type":
