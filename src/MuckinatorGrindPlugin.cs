@@ -121,12 +121,14 @@ namespace MuckinatorGrind
             if (Session == null || !Session.Config.GodSword || !Session.Config.AutoAim || MenuOpen) return;
             Transform cam = input.playerCam;
             HitableMob nearest = null;
+            float nearestDistance = float.MaxValue;
             foreach (HitableMob mob in farm.Keys)
             {
-                if (nearest == null || Vector3.Distance(mob.transform.position, cam.position)
-                    < Vector3.Distance(nearest.transform.position, cam.position))
+                float distance = Vector3.Distance(mob.transform.position, cam.position);
+                if (distance < nearestDistance)
                 {
                     nearest = mob;
+                    nearestDistance = distance;
                 }
             }
             if (nearest != null) cam.forward = nearest.transform.position - cam.position;

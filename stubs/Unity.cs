@@ -108,6 +108,7 @@ namespace UnityEngine
         public Transform transform { get { return gameObject.transform; } }
         public T GetComponent<T>() where T : Component { return gameObject.GetComponent<T>(); }
 
+        internal bool destroyed;
         static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
 
         /// <summary>Calls a message method (Update, OnGUI, ...) the way the engine does, public or not.</summary>
@@ -124,7 +125,10 @@ namespace UnityEngine
 
         internal override void Remove()
         {
-            if (Scene.Live.Remove(this)) Send("OnDestroy");
+            if (destroyed) return;
+            destroyed = true;
+            Scene.Live.Remove(this);
+            Send("OnDestroy");
         }
     }
 
@@ -168,7 +172,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour b in Live.OfType<MonoBehaviour>().ToArray())
             {
-                if (Live.Contains(b)) b.Send(message, args);
+                if (!b.destroyed) b.Send(message, args);
             }
         }
     }
