@@ -380,18 +380,18 @@ namespace MuckinatorGrind
                 0f, 100f);
 
             // Early vs late part of the session.
-            float r0 = 1f;
-            // A ratio of -1 marks a missing segment and is skipped. r0 starts at 1, so a late
-            // improvement never raises the score; only the worse slowdown counts.
+            float worstRatio = 1f;
+            // A ratio of -1 marks a missing segment and is skipped. worstRatio starts at 1, so a
+            // late improvement never raises the score; only the worse slowdown counts.
             if (s.EarlyKpm > 0f && s.LateKpm >= 0f)
             {
-                r0 = Mathf.Min(r0, s.LateKpm / s.EarlyKpm);
+                worstRatio = Mathf.Min(worstRatio, s.LateKpm / s.EarlyKpm);
             }
             if (s.EarlyFps > 0f && s.LateFps >= 0f)
             {
-                r0 = Mathf.Min(r0, s.LateFps / s.EarlyFps);
+                worstRatio = Mathf.Min(worstRatio, s.LateFps / s.EarlyFps);
             }
-            float slump = Mathf.Max(0f, 1f - r0);
+            float slump = Mathf.Max(0f, 1f - worstRatio);
             // A 20% slump gives 50, and a slump of 40% or more gives 0.
             r.StabilityRaw = 100f * Mathf.Clamp01(1f - slump * 2.5f);
 
