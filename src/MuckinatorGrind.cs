@@ -198,7 +198,7 @@ namespace MuckinatorGrind
 
         private static string Stamp()
         {
-            return System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
         }
 
         /// <summary>The game loop says it is alive. Always called, even with the log off.</summary>
