@@ -5,7 +5,7 @@ using MuckinatorGrind;
 using UnityEngine;
 using Xunit;
 
-/// <summary>One test a job, through the plug-in as the stand-in host loads it.</summary>
+/// <summary>One test a feature, through the plug-in as the stand-in host loads it.</summary>
 public sealed class PluginTests : HostTest
 {
     [Fact]

@@ -5,7 +5,7 @@ using System.Threading;
 using MuckinatorGrind;
 using Xunit;
 
-/// <summary>The rules that the jobs rest on: rating, summaries, the session files, groups and the debug log.</summary>
+/// <summary>The rules that the features rest on: rating, summaries, the session files, groups and the debug log.</summary>
 public sealed class RulesTests : HostTest
 {
     static SessionSummary Summary(double minutes, float kpm, float fps, float earlyKpm = -1f, float lateKpm = -1f)
